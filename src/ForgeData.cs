@@ -4,6 +4,36 @@ using UnityEngine;
 
 namespace ValtaRia
 {
+    internal enum IdolFamily
+    {
+        Battle = 0,
+        Protection
+    }
+
+    internal enum GearArchetype
+    {
+        Sword,
+        Mace,
+        Spear,
+        Axe,
+        Polearm,
+        Knife,
+        Bow,
+        Crossbow,
+        HeavyAxe,
+        Greatsword,
+        Sledge,
+        Fists,
+        Pickaxe,
+        Magic,
+        Armor,
+        RoundShield,
+        TowerShield,
+        Buckler,
+        GenericBattle,
+        GenericProtection
+    }
+
     /// <summary>
     /// Tier tables and scoring helpers. Every per-tier array here is indexed by tier 0..MaxTier, so
     /// each one must hold exactly MaxTier + 1 entries.

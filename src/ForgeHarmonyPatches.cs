@@ -653,6 +653,17 @@ namespace ValtaRia
         }
     }
 
+    internal enum ForgeOutcome
+    {
+        None,
+        Success,
+        Jackpot,
+        Ignore,
+        Loss,
+        CompleteLoss,
+        Destroyed
+    }
+
     /// <summary>
     /// Probabilities for one attempt. TotalBad is the sum of the three harmful outcomes.
     /// JackpotChance defaults to 0.2 and is passed to RollSuccessGain.

@@ -40,7 +40,7 @@ namespace ValtaRia
             ForgeContext.Restore();
             ForgeSelection.ResetAll();
             ForgeIdolSound.Cleanup();
-            if (_harmony != null) _harmony.UnpatchSelf();
+            if (_harmony != null) _harmony.UnpatchAll(_harmony.Id);
         }
     }
 }
