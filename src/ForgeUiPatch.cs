@@ -514,6 +514,35 @@ namespace ValtaRia
 
     }
 
+    [HarmonyPatch(typeof (InventoryGui), "OnCraftPressed")]
+    internal static class ForgeCraftLockPatch
+    {
+        [HarmonyPrefix]
+        private static bool Prefix()
+        {
+            // At the forge the selection is locked for the attempt; a refused lock stops the
+            // press. Elsewhere the game's press runs as before.
+            return ForgeSelection.CurrentRecipe == null || ForgeSelection.LockForCraft(Player.m_localPlayer);
+        }
+    }
+
+    [HarmonyPatch(typeof (InventoryGui), "Update")]
+    internal static class ForgeTrophyKeyPatch
+    {
+        [HarmonyPostfix]
+        private static void Postfix(InventoryGui __instance)
+        {
+            // T does what a click on the trophy swap button does, and only while it is enabled.
+            if (ForgeSelection.CurrentRecipe == null || !Input.GetKeyDown(KeyCode.T)
+                || __instance == null || __instance.m_recipeRequirementList == null
+                || __instance.m_recipeRequirementList.Length < 4) return;
+            Transform swap = __instance.m_recipeRequirementList[3].transform.Find("Goodtential cycle button");
+            Button button = swap != null ? swap.GetComponent<Button>() : null;
+            GoodtentialCycleButton cycle = button != null ? button.GetComponent<GoodtentialCycleButton>() : null;
+            if (cycle != null && button.interactable) cycle.Cycle();
+        }
+    }
+
     [HarmonyPatch(typeof (InventoryGui), "OnCraftCancelPressed")]
     internal static class ForgeCraftCancelPatch
     {

@@ -75,6 +75,10 @@ namespace UnityEngine
             return value;
         }
 
+        /// <summary>Every component of the type on an active object.</summary>
+        public static T[] FindObjectsOfType<T>() where T : Object
+            => GameObject.All.Where(gameObject => gameObject.activeInHierarchy).SelectMany(gameObject => gameObject.GetComponents<T>()).ToArray();
+
         /// <summary>Marks the object destroyed at once, detaches it and calls OnDestroy.</summary>
         public static void Destroy(Object obj)
         {
@@ -107,12 +111,14 @@ namespace UnityEngine
 
     public sealed class GameObject : Object
     {
+        internal static readonly List<GameObject> All = new List<GameObject>();
         private readonly List<Component> _components = new List<Component>();
         private bool _active = true;
 
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
+            All.Add(this);
             transform = (Transform)Attach(components.Contains(typeof(RectTransform)) ? typeof(RectTransform) : typeof(Transform));
             foreach (Type type in components)
                 if (!typeof(Transform).IsAssignableFrom(type)) AddComponent(type);
@@ -148,6 +154,7 @@ namespace UnityEngine
             foreach (Transform child in transform.Cast<Transform>().ToList()) child.gameObject.Kill();
             foreach (Component component in _components.ToList()) component.Kill();
             _components.Clear();
+            All.Remove(this);
             base.Kill();
         }
 
