@@ -380,7 +380,7 @@ namespace ValtaRia
             // type text stays empty.
             string type = ok && (int)ForgeSelection.Family == 0 ? "Battle" : ok ? "Protection" : "";
             SetRequirement(root, ok && drop != null ? drop.m_itemData.GetIcon() : null,
-                amount, type, true, ok);
+                amount, type, ok, ok);
         }
 
         private static void RenderTrophySlot(InventoryGui gui, Player player)
