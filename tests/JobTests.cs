@@ -26,7 +26,7 @@ namespace ValtaRia.Tests
             {
                 Console.SetOut(console);
             }
-            Assert.Contains("[Info   : Tinker's Forge of Goodtential] Tinker's Forge of Goodtential 0.6.1 loaded.", log.ToString());
+            Assert.Contains("[Info : Tinker's Forge of Goodtential] Tinker's Forge of Goodtential 0.6.1 loaded.", log.ToString());
             Assert.DoesNotContain("Couldn't patch", log.ToString());
 
             World world = Forge.AtForge(5, "Upgrader2Weapon");

@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -10,6 +12,8 @@ namespace ValtaRia.Tests
         private World _world;
         private Piece.Requirement[] _resources;
         private EffectList _failEffects;
+        // Every message the attempt showed.
+        private string _shown;
 
         private void Prepare(int quality, string idol, params string[] items)
         {
@@ -23,7 +27,18 @@ namespace ValtaRia.Tests
             UnityEngine.Random.InitState(seed);
             _world.Click(_world.Gui.m_craftButton);
             Assert.True(_world.Gui.m_craftTimer >= 0f);
-            while (_world.Gui.m_craftTimer >= 0f) _world.Frame(1f);
+            var log = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(log);
+            try
+            {
+                while (_world.Gui.m_craftTimer >= 0f) _world.Frame(1f);
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            _shown = log.ToString();
         }
 
         /// <summary>What every attempt leaves as it was: the recipe, the idol's chances, the station's effects.</summary>
@@ -39,7 +54,7 @@ namespace ValtaRia.Tests
             Assert.False(ForgeContext.Active);
         }
 
-        private static int Live(string name) => Object.FindObjectsOfType<Transform>().Count(t => t.name == name + "(Clone)");
+        private static int Live(string name) => UnityEngine.Object.FindObjectsOfType<Transform>().Count(t => t.name == name + "(Clone)");
 
         [Fact]
         public void SuccessPaysIdolTrophyAndMaterialsAndKeepsTheGamesMessage()
@@ -68,6 +83,7 @@ namespace ValtaRia.Tests
 
             Assert.Equal(8, Forge.Sword(_world).m_quality);
             Assert.Equal("Exceptional refinement! Iron Sword reached quality 8.", _world.Player.m_lastCenterMessage);
+            Assert.DoesNotContain("was upgraded", _shown);
             Assert.Equal(2, Forge.Count(_world, "Upgrader2Weapon"));
             Assert.Single(_world.Player.GetComponent<AudioSource>().played);
             Assert.Equal(0, IdolLuck.Losses);
@@ -84,9 +100,10 @@ namespace ValtaRia.Tests
 
             Assert.Equal(7, Forge.Sword(_world).m_quality);
             Assert.Equal("Refinement failed. Iron Sword was reduced to quality 7.", _world.Player.m_lastCenterMessage);
+            Assert.DoesNotContain("The upgrade failed", _shown);
             Assert.Equal(1, Forge.Count(_world, "Upgrader3Weapon"));
             Assert.Equal(effects + 1, Live("vfx_upgrade_fail"));
-            Assert.DoesNotContain(Object.FindObjectsOfType<Projectile>(), p => p.name == "vfx_upgrade_fail(Clone)");
+            Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<Projectile>(), p => p.name == "vfx_upgrade_fail(Clone)");
             AssertRestored("Upgrader3Weapon");
         }
 
@@ -110,6 +127,7 @@ namespace ValtaRia.Tests
 
             Assert.Null(Forge.Sword(_world));
             Assert.Equal("Refinement failed. Iron Sword was destroyed.", _world.Player.m_lastCenterMessage);
+            Assert.DoesNotContain("broke at quality", _shown);
             Assert.Equal(1, Forge.Count(_world, "Upgrader1Weapon"));
             AssertRestored("Upgrader1Weapon");
         }

@@ -52,8 +52,8 @@ namespace BepInEx.Logging
 
         public string SourceName { get; }
 
-        public void LogInfo(object data) => Console.WriteLine("[Info   : " + SourceName + "] " + data);
-        public void LogError(object data) => Console.WriteLine("[Error  : " + SourceName + "] " + data);
+        public void LogInfo(object data) => Console.WriteLine("[Info : " + SourceName + "] " + data);
+        public void LogError(object data) => Console.WriteLine("[Error : " + SourceName + "] " + data);
     }
 }
 
