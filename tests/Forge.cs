@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using BepInEx.Bootstrap;
 using UnityEngine;
@@ -29,6 +31,23 @@ namespace ValtaRia.Tests
             world.OpenAt(world.Forge);
             world.Frame();
             return world;
+        }
+
+        /// <summary>What the action printed, as the game's console shows it.</summary>
+        internal static string Printed(Action action)
+        {
+            var log = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(log);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            return log.ToString();
         }
 
         internal static Button Swap(World world, int slot)

@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using BepInEx.Bootstrap;
@@ -15,19 +13,9 @@ namespace ValtaRia.Tests
         public void TheLoaderStartsThePluginAndDestroyingItLeavesTheGameAsItWas()
         {
             Chainloader.Unload();
-            var log = new StringWriter();
-            TextWriter console = Console.Out;
-            Console.SetOut(log);
-            try
-            {
-                Chainloader.Load(typeof(Plugin).Assembly);
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
-            Assert.Contains("[Info : Tinker's Forge of Goodtential] Tinker's Forge of Goodtential 0.6.1 loaded.", log.ToString());
-            Assert.DoesNotContain("Couldn't patch", log.ToString());
+            string log = Forge.Printed(() => Chainloader.Load(typeof(Plugin).Assembly));
+            Assert.Contains("[Info : Tinker's Forge of Goodtential] Tinker's Forge of Goodtential 0.6.1 loaded.", log);
+            Assert.DoesNotContain("Couldn't patch", log);
 
             World world = Forge.AtForge(5, "Upgrader2Weapon");
             Assert.Equal("Forge of Goodtential", world.Gui.m_craftingStationName.text);

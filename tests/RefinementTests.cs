@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -27,18 +25,10 @@ namespace ValtaRia.Tests
             UnityEngine.Random.InitState(seed);
             _world.Click(_world.Gui.m_craftButton);
             Assert.True(_world.Gui.m_craftTimer >= 0f);
-            var log = new StringWriter();
-            TextWriter console = Console.Out;
-            Console.SetOut(log);
-            try
+            _shown = Forge.Printed(() =>
             {
                 while (_world.Gui.m_craftTimer >= 0f) _world.Frame(1f);
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
-            _shown = log.ToString();
+            });
         }
 
         /// <summary>What every attempt leaves as it was: the recipe, the idol's chances, the station's effects.</summary>
