@@ -62,6 +62,11 @@ namespace ValtaRia.Tests
             Assert.Equal(1, IdolLuck.Losses);
             Assert.True(_world.Player.m_customData.ContainsKey("goodtential_fatigue_$item_trophy_wolf"));
             AssertRestored("Upgrader2Weapon");
+
+            // The panel is refreshed after the attempt, so a second press refines the new quality.
+            Assert.Equal("80% success   20% fail", _world.Gui.m_itemCraftType.text);
+            Attempt(0);
+            Assert.Equal(78, Forge.Count(_world, "Iron"));
         }
 
         [Fact]

@@ -159,8 +159,12 @@ public class InventoryGui : MonoBehaviour
             m_craftTimer += dt;
             if (m_craftTimer > m_upgraderDuration + m_upgraderDurationPerLevel * item.m_quality)
             {
+                Vector2i cell = m_craftUpgradeItem.m_gridPos;
                 DoCrafting(player);
                 m_craftTimer = -1f;
+                // The panel is refreshed; the row of the item now in the crafted item's cell stays selected.
+                UpdateRecipeList(ObjectDB.instance.m_recipes);
+                foreach (RecipeDataPair pair in m_availableRecipes) if (pair.ItemData.m_gridPos.Equals(cell)) m_selectedRecipe = pair;
             }
         }
     }
