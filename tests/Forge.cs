@@ -56,10 +56,12 @@ namespace ValtaRia.Tests
             return swap != null ? swap.GetComponent<Button>() : null;
         }
 
+        internal static Transform Picker(World world) => world.Gui.m_variantDialog.transform.parent.Find("Goodtential picker");
+
         /// <summary>The picker's options while it is open, else none.</summary>
         internal static Button[] PickerOptions(World world)
         {
-            Transform picker = world.Gui.m_variantDialog.transform.parent.Find("Goodtential picker");
+            Transform picker = Picker(world);
             return picker != null && picker.gameObject.activeSelf ? picker.GetComponentsInChildren<Button>() : new Button[0];
         }
 

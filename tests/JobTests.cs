@@ -160,7 +160,8 @@ namespace ValtaRia.Tests
         [Fact]
         public void TheLevelBoxShowsTheRefinementTierOnlyAtTheForge()
         {
-            World world = Forge.AtForge(12, "Upgrader4Weapon");
+            // The player holds what the recipe needs, so at the Workbench the station level alone decides.
+            World world = Forge.AtForge(12, "Upgrader4Weapon", "Upgrader2Weapon");
             Assert.Equal("5", world.Gui.m_minStationLevelText.text);
 
             world.Player.m_currentStation = world.Workbench;
@@ -233,7 +234,8 @@ namespace ValtaRia.Tests
             world.Press(KeyCode.T);
             Assert.Equal(2, Forge.PickerOptions(world).Length);
 
-            world = Forge.AtForge(5, "Upgrader2Weapon");
+            // The chosen idol is too weak for a trophy.
+            world = Forge.AtForge(5, "Upgrader1Weapon", "TrophyWolf");
             world.Press(KeyCode.T);
             Assert.Empty(Forge.PickerOptions(world));
         }
@@ -308,7 +310,7 @@ namespace ValtaRia.Tests
             world.Click(Forge.Swap(world, 1));
             world.Close();
             Assert.Null(ForgeSelection.CurrentRecipe);
-            Assert.Empty(Forge.PickerOptions(world));
+            Assert.False(Forge.Picker(world).gameObject.activeSelf);
             Assert.Equal("SlotTooltip", Forge.Tooltip(world, 0).m_tooltipPrefab.name);
         }
     }

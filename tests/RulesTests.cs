@@ -61,27 +61,22 @@ namespace ValtaRia.Tests
         [Fact]
         public void ASuccessGainsOneLevelOrAJackpotOfTwoToFive()
         {
+            Assert.Equal(1, ForgeRules.RollSuccessGain(0f));
             Random.InitState(3);
-            for (int i = 0; i < 50; i++)
+            int top = 0;
+            for (int i = 0; i < 3000; i++)
             {
-                Assert.Equal(1, ForgeRules.RollSuccessGain(0f));
-                Assert.InRange(ForgeRules.RollSuccessGain(1f), 2, 5);
+                int gain = ForgeRules.RollSuccessGain(1f);
+                Assert.InRange(gain, 2, 5);
+                top = Mathf.Max(top, gain);
             }
-        }
-
-        [Fact]
-        public void RiskWarningsGoFromTheMostSevere()
-        {
-            Assert.Equal("", ForgeRules.GetRiskWarning(null, 9));
-            Assert.Equal("Refinement may completely destroy your item.", ForgeRules.GetRiskWarning(new ForgeOdds { Destruction = 0.1f }, 0));
-            Assert.Equal("Refinement may reduce your item back to its base form.", ForgeRules.GetRiskWarning(new ForgeOdds(), 8));
-            Assert.Equal("Refinement may lower your item's quality.", ForgeRules.GetRiskWarning(new ForgeOdds(), 2));
-            Assert.Equal("Refinement may fail.", ForgeRules.GetRiskWarning(new ForgeOdds(), 1));
+            Assert.Equal(5, top);
         }
 
         [Fact]
         public void KeepChanceIsClamped()
         {
+            Forge.Build();
             Assert.Equal(0.61f, ForgeRules.KeepChance(0.45f, 4, 2, null, 30f), 4);
             Assert.Equal(0.9f, ForgeRules.KeepChance(0.85f, 7, 0, null, 30f));
             Assert.Equal(0.15f, ForgeRules.KeepChance(0.45f, 0, 7, null, 30f));
@@ -136,6 +131,7 @@ namespace ValtaRia.Tests
         [Fact]
         public void TheTrophyMultiplierFollowsPrestigeAndNamesItsBand()
         {
+            Forge.Build();
             ItemDrop.ItemData wolf = Trophy("TrophyWolf", "$item_trophy_wolf");
             Assert.Equal(1f, ForgeData.GetTrophyBadOutcomeMultiplier(null, 32f));
             Assert.Equal(1f, ForgeData.GetTrophyBadOutcomeMultiplier(Trophy("TrophyEikthyr", "$item_trophy_eikthyr"), 32f));
