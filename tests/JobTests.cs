@@ -80,7 +80,8 @@ namespace ValtaRia.Tests
         [Fact]
         public void AwayFromTheForgeTheSlotsComeBackAsTheGameMadeThem()
         {
-            World world = Forge.AtForge(5, "Upgrader2Weapon");
+            // Without an idol the forge's craft button says so.
+            World world = Forge.AtForge(5);
             world.Player.m_currentStation = world.Workbench;
             world.Frame();
             Assert.Equal("Workbench", world.Gui.m_craftingStationName.text);
@@ -89,6 +90,17 @@ namespace ValtaRia.Tests
             Assert.True(Forge.Tooltip(world, 1).enabled);
             Assert.True(world.Gui.m_recipeRequirementList[1].GetComponent<Image>().enabled);
             Assert.Null(ForgeSelection.CurrentRecipe);
+            Assert.Equal("Missing requirements", world.Gui.m_craftButton.GetComponent<UITooltip>().m_text);
+
+            // An upgrade without an idol runs as the game's own.
+            ItemDrop.ItemData club = world.Give("Club", 2);
+            world.Give("Wood", 1, 100);
+            world.OpenAt(world.Workbench);
+            world.Select(1);
+            world.Click(world.Gui.m_craftButton);
+            while (world.Gui.m_craftTimer >= 0f) world.Frame(1f);
+            Assert.Equal(3, world.Player.GetInventory().m_inventory.Single(item => item.m_shared == club.m_shared).m_quality);
+            Assert.Equal(96, Forge.Count(world, "Wood"));
         }
     }
 

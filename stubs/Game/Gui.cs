@@ -154,6 +154,7 @@ public class InventoryGui : MonoBehaviour
         m_minStationLevelText.text = requiredLevel.ToString();
         bool stationReady = station != null && station.GetLevel(true) >= requiredLevel;
         m_craftButton.interactable = stationReady && player.HaveRequirements(recipe, false, quality);
+        m_craftButton.GetComponent<UITooltip>().m_text = m_craftButton.interactable ? "" : words.Localize(stationReady ? "$msg_missingrequirement" : "$msg_missingstation");
         if (m_craftTimer >= 0f)
         {
             m_craftTimer += dt;
@@ -207,8 +208,8 @@ public class InventoryGui : MonoBehaviour
     public void OnCraftCancelPressed() => m_craftTimer = -1f;
 
     /// <summary>
-    /// The upgrader's attempt: pays the recipe, then the upgrader resource's chances decide
-    /// whether the item comes back one level up, breaks, or comes back one level down.
+    /// The upgrade: pays the recipe, then the upgrader resource's chances, where the recipe has
+    /// one, decide whether the item comes back one level up, breaks, or comes back one level down.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DoCrafting(Player player)
@@ -218,13 +219,13 @@ public class InventoryGui : MonoBehaviour
         if (m_craftRecipe == null || item == null || !inventory.ContainsItem(item)) return;
         int quality = item.m_quality + 1;
         if (!player.HaveRequirements(m_craftRecipe, false, quality)) return;
-        ItemDrop.ItemData.SharedData upgrader = m_craftRecipe.m_resources.First(r => r != null && r.m_upgraderResource).m_resItem.m_itemData.m_shared;
+        ItemDrop.ItemData.SharedData upgrader = m_craftRecipe.m_resources.FirstOrDefault(r => r != null && r.m_upgraderResource)?.m_resItem.m_itemData.m_shared;
         Vector2i position = item.m_gridPos;
         string prefab = m_craftRecipe.m_item.gameObject.name;
         Localization words = Localization.instance;
         inventory.RemoveItem(item);
         player.ConsumeResources(m_craftRecipe.m_resources, quality, m_craftRecipe.m_requireOnlyOneIngredient);
-        if (UnityEngine.Random.value < upgrader.m_upgradeChance)
+        if (upgrader == null || UnityEngine.Random.value < upgrader.m_upgradeChance)
         {
             inventory.AddItem(prefab, 1, quality, item.m_variant, player.GetPlayerID(), "", position, false, true, false);
             player.Message(MessageHud.MessageType.Center, words.Localize("$msg_upgrader_success", item.m_shared.m_name, quality.ToString()));

@@ -18,6 +18,8 @@ public class World
         { "msg_upgrader_failed", "The upgrade failed: $1 dropped to quality $2" },
         { "msg_upgrader_broke", "$1 broke at quality $2" },
         { "inventory_full", "Inventory full" },
+        { "msg_missingrequirement", "Missing requirements" },
+        { "msg_missingstation", "Requires a better station" },
         { "inventory_upgrade", "Upgrade $1 to quality $2" },
         { "piece_upgrader", "Ancient Upgrader" },
         { "piece_workbench", "Workbench" },
