@@ -498,7 +498,7 @@ namespace ValtaRia
             UITooltip tooltip = gui.m_craftButton.GetComponent<UITooltip>();
             if (tooltip == null) return;
             // When both are missing, the idol message takes priority.
-            if (!noCost && !idolReady)
+            if (!idolReady)
             {
                 tooltip.m_text = "No idol of this type is available.";
             }
