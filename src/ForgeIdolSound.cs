@@ -24,9 +24,11 @@ namespace ValtaRia
             try
             {
                 if (_clip == null) _clip = CreateClip();
-                // A different player gets its own AudioSource component.
+                // A different player gets its own AudioSource component; the previous player's is
+                // destroyed.
                 if (_source == null || _owner != player)
                 {
+                    if (_source != null) UnityEngine.Object.Destroy(_source);
                     _source = player.gameObject.AddComponent<AudioSource>();
                     _owner = player;
                     _source.playOnAwake = false;
