@@ -158,8 +158,8 @@ namespace ValtaRia
             var liftPct = IdolLuck.Losses > 0
                 ? " " + Orange("+" + Mathf.RoundToInt(IdolLuck.Bonus * 100f) + "%")
                 : "";
-            Line(b, "Kept on a success", Pct(ForgeRules.KeepChance(0.45f, tier, required, trophy, itemPrestige)) + liftPct);
-            Line(b, "Kept otherwise", Pct(ForgeRules.KeepChance(0.65f, tier, required, trophy, itemPrestige)) + liftPct);
+            Line(b, "Kept on a success", Pct(ForgeRules.KeepChance(ForgeRules.KeepAfterSuccess, tier, required, trophy, itemPrestige)) + liftPct);
+            Line(b, "Kept otherwise", Pct(ForgeRules.KeepChance(ForgeRules.KeepAfterSetback, tier, required, trophy, itemPrestige)) + liftPct);
 
             b.Append('\n');
             Line(b, "Current safe tier", Orange(IdolName(required)));

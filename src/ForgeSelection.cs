@@ -93,7 +93,7 @@ namespace ValtaRia
                 return;
             }
             // Idol tiers run 0 to 7.
-            if (SelectedIdolTier < 0 || SelectedIdolTier > 7 || !PlayerHasIdol(player, Family, SelectedIdolTier))
+            if (SelectedIdolTier < 0 || SelectedIdolTier > ForgeData.MaxTier || !PlayerHasIdol(player, Family, SelectedIdolTier))
             {
                 SelectedIdolTier = FindDefaultIdol(player);
             }
@@ -165,7 +165,7 @@ namespace ValtaRia
 
         internal static bool PlayerHasIdol(Player player, IdolFamily family, int tier)
         {
-            if (player == null || tier < 0 || tier > 7)
+            if (player == null || tier < 0 || tier > ForgeData.MaxTier)
             {
                 return false;
             }
@@ -180,7 +180,7 @@ namespace ValtaRia
 
         internal static int FindHighestOwnedIdol(Player player, IdolFamily family, int requiredTier)
         {
-            for (int tier = 7; tier >= 0; --tier)
+            for (int tier = ForgeData.MaxTier; tier >= 0; --tier)
             {
                 if (PlayerHasIdol(player, family, tier))
                 {
@@ -200,7 +200,7 @@ namespace ValtaRia
             }
 
             // Ascending order is relied on by FindDefaultIdol.
-            for (int tier = 0; tier <= 7; ++tier)
+            for (int tier = 0; tier <= ForgeData.MaxTier; ++tier)
             {
                 if (PlayerHasIdol(player, Family, tier))
                 {

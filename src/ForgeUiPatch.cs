@@ -376,9 +376,9 @@ namespace ValtaRia
             string amount = ok
                 ? ForgeData.TierNames[ForgeSelection.SelectedIdolTier]
                 : ForgeUiLabels.GetIdol();
-            // Family 0 shows as Battle and any other family as Protection. Without the idol, the
+            // Battle shows as Battle and any other family as Protection. Without the idol, the
             // type text stays empty.
-            string type = ok && (int)ForgeSelection.Family == 0 ? "Battle" : ok ? "Protection" : "";
+            string type = ok && ForgeSelection.Family == IdolFamily.Battle ? "Battle" : ok ? "Protection" : "";
             SetRequirement(root, ok && drop != null ? drop.m_itemData.GetIcon() : null,
                 amount, type, ok, ok);
         }
