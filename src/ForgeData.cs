@@ -318,8 +318,8 @@ namespace ValtaRia
         }
 
         // Vanilla trophies are seeded by prefab name; uncatalogued and modded trophies fall back to keyword groups.
-        private static readonly System.Collections.Generic.Dictionary<string, float> VanillaTrophyPrestige =
-            new System.Collections.Generic.Dictionary<string, float>(System.StringComparer.OrdinalIgnoreCase)
+        private static readonly Dictionary<string, float> VanillaTrophyPrestige =
+            new Dictionary<string, float>(StringComparer.OrdinalIgnoreCase)
         {
             {"TrophyAbomination", 42f}, {"TrophyAsksvin", 66f}, {"TrophyBarka", 100f},
             {"TrophyBjorn", 24f}, {"TrophyBjornUndead", 58f}, {"TrophyBlob", 22f},

@@ -148,11 +148,10 @@ namespace ValtaRia
                 return;
 
             // A prefab max quality of 0 is treated as 1.
-            int prefabMax = Mathf.Max(
+            int naturalMax = Mathf.Max(
                 1,
                 ___m_craftRecipe.m_item.m_itemData.m_shared.m_maxQuality);
             int originalQuality = ___m_craftUpgradeItem.m_quality;
-            int naturalMax = prefabMax;
 
             // This is how far the item already sits past its normal cap. For example, with a max
             // of 4, quality 6 gives 2, and quality 3 gives 0.
@@ -294,7 +293,7 @@ namespace ValtaRia
                 // The vanilla craft removes the original item object when it runs. If the item is
                 // still there, nothing happened, for example because resources were missing, and
                 // the pending selection is cancelled.
-                executed = !((Humanoid)player).GetInventory().ContainsItem(ForgeContext.OriginalItem);
+                executed = !player.GetInventory().ContainsItem(ForgeContext.OriginalItem);
                 ForgeContext.AttemptExecuted = executed;
                 if (!executed)
                     return;

@@ -128,7 +128,7 @@ namespace ValtaRia
                 // The idol is matched by reference to the item data stored in
                 // ForgeContext.UpgraderResource.
                 if (candidate != null && candidate.m_upgraderResource && candidate.m_resItem != null &&
-                    (object)candidate.m_resItem.m_itemData == (object)ForgeContext.UpgraderResource)
+                    candidate.m_resItem.m_itemData == ForgeContext.UpgraderResource)
                 {
                     idolIndex = i;
                     break;

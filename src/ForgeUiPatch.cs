@@ -38,7 +38,7 @@ namespace ValtaRia
         /// the field, the property or the IL emit fails, and TryGetSelected then reports no
         /// selection.
         /// </summary>
-        private static System.Func<InventoryGui, T> StructGetter<T>(string property)
+        private static Func<InventoryGui, T> StructGetter<T>(string property)
         {
             try
             {
@@ -59,9 +59,9 @@ namespace ValtaRia
                 il.Emit(OpCodes.Ldflda, SelectedRecipeField);
                 il.Emit(OpCodes.Call, getter);
                 il.Emit(OpCodes.Ret);
-                return (System.Func<InventoryGui, T>)method.CreateDelegate(typeof(System.Func<InventoryGui, T>));
+                return (Func<InventoryGui, T>)method.CreateDelegate(typeof(Func<InventoryGui, T>));
             }
-            catch (System.Exception) { return null; }
+            catch (Exception) { return null; }
         }
 
         internal static bool TryGetSelected(InventoryGui gui, out Recipe recipe, out ItemDrop.ItemData item)
