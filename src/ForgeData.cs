@@ -290,8 +290,8 @@ namespace ValtaRia
                 }
                 else
                 {
-                    float native = Mathf.InverseLerp(1f, maxQuality, quality);
-                    tier = (nativeTier - 0.5f) + native * 0.5f;
+                    float progress = Mathf.InverseLerp(1f, maxQuality, quality);
+                    tier = (nativeTier - 0.5f) + progress * 0.5f;
                 }
             }
             else

@@ -58,10 +58,10 @@ namespace ValtaRia
                 RenderTexture.active = previous;
                 RenderTexture.ReleaseTemporary(temp);
 
-                Color[] source_pixels = readable.GetPixels();
-                for (int i = 0; i < source_pixels.Length; i++)
+                Color[] pixels = readable.GetPixels();
+                for (int i = 0; i < pixels.Length; i++)
                 {
-                    Color p = source_pixels[i];
+                    Color p = pixels[i];
                     // This is a plain channel average, not a perceptually weighted luminance.
                     float lum = (p.r + p.g + p.b) / 3f;
                     float alpha = p.a;
@@ -77,9 +77,9 @@ namespace ValtaRia
                     float normalized = Mathf.Clamp01((lum - Low) / (High - Low));
                     float gamma = Mathf.Pow(normalized, Gamma);
                     float output = Floor + Span * gamma;
-                    source_pixels[i] = new Color(output, output, output, alpha);
+                    pixels[i] = new Color(output, output, output, alpha);
                 }
-                readable.SetPixels(source_pixels);
+                readable.SetPixels(pixels);
                 // makeNoLongerReadable frees the CPU-side copy, so the pixels cannot be read back
                 // afterwards.
                 readable.Apply(false, true);

@@ -49,9 +49,9 @@ namespace ValtaRia
             {
                 // A destruction is determined by the outcome roll. Ordinary attempts are not
                 // destructive, so they no longer need inventory space reserved ahead of time.
-                var baseQuality = ForgeSelection.CurrentItem.m_quality - Mathf.Max(1, ForgeSelection.CurrentRecipe.m_item.m_itemData.m_shared.m_maxQuality);
+                var potential = ForgeSelection.CurrentItem.m_quality - Mathf.Max(1, ForgeSelection.CurrentRecipe.m_item.m_itemData.m_shared.m_maxQuality);
                 var odds = ForgeRules.GetOdds(
-                    Mathf.Max(0, baseQuality),
+                    Mathf.Max(0, potential),
                     ForgeSelection.RequiredTier,
                     ForgeSelection.SelectedIdolTier,
                     ForgeSelection.SelectedTrophy,

@@ -258,8 +258,8 @@ namespace ValtaRia
 
         private static GameObject ItemTooltipPrefab(InventoryGui gui)
         {
-            var player = gui.m_playerGrid != null ? gui.m_playerGrid.m_elementPrefab : null;
-            var tip = player != null ? player.GetComponentInChildren<UITooltip>(true) : null;
+            var element = gui.m_playerGrid != null ? gui.m_playerGrid.m_elementPrefab : null;
+            var tip = element != null ? element.GetComponentInChildren<UITooltip>(true) : null;
             return tip != null ? tip.m_tooltipPrefab : null;
         }
     }

@@ -60,21 +60,21 @@ namespace ValtaRia
                 var element = Properties[2].GetValue(data, null) as GameObject;
                 var record = new Entry { Data = data, Element = element, OriginalIndex = i };
 
-                int requiredLevel;
+                int nativeTier;
                 IdolFamily family;
                 Piece.Requirement requirement;
                 if (recipe != null && item != null && element != null
-                    && ForgeData.TryGetNativeIdol(recipe, out requiredLevel, out family, out requirement))
+                    && ForgeData.TryGetNativeIdol(recipe, out nativeTier, out family, out requirement))
                 {
                     // usable only when the player owns an idol of this family
-                    var idolTier = ForgeSelection.FindHighestOwnedIdol(p, family, requiredLevel);
+                    var idolTier = ForgeSelection.FindHighestOwnedIdol(p, family, nativeTier);
                     record.Usable = idolTier >= 0;
                     if (record.Usable)
                     {
                         // The required tier is for the next quality, while prestige is taken at
                         // the current quality.
-                        var required = ForgeData.GetRequiredTier(item, recipe, item.m_quality + 1, requiredLevel, family);
-                        var prestige = ForgeData.GetItemReferencePrestige(ForgeData.GetContinuousTier(item, recipe, item.m_quality, requiredLevel, family));
+                        var required = ForgeData.GetRequiredTier(item, recipe, item.m_quality + 1, nativeTier, family);
+                        var prestige = ForgeData.GetItemReferencePrestige(ForgeData.GetContinuousTier(item, recipe, item.m_quality, nativeTier, family));
                         var max = Mathf.Max(1, recipe.m_item.m_itemData.m_shared.m_maxQuality);
                         // No trophy is passed, so the order does not shift with whatever is
                         // currently offered.

@@ -60,15 +60,15 @@ namespace ValtaRia
                 return true;
             }
 
-            string blob = trophy.m_shared != null ? trophy.m_shared.m_name : "";
-            if (string.IsNullOrEmpty(blob))
+            string sharedName = trophy.m_shared != null ? trophy.m_shared.m_name : "";
+            if (string.IsNullOrEmpty(sharedName))
             {
                 return false;
             }
 
             // The token is stripped of $, _, -, spaces and case so the fragments match. The match
             // is by substring, so any name containing a fragment counts.
-            string s = blob.Replace("$", "").Replace("_", "").Replace("-", "").Replace(" ", "").ToLowerInvariant();
+            string s = sharedName.Replace("$", "").Replace("_", "").Replace("-", "").Replace(" ", "").ToLowerInvariant();
             string[] fragments =
             {
                 "eikthyr", "theelder", "gdking", "bonemass", "dragonqueen", "goblinking", "seekerqueen",

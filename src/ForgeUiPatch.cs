@@ -308,12 +308,12 @@ namespace ValtaRia
             if (buttonTooltip == null && data != null && !data.TooltipAdded)
             {
                 data.TooltipAdded = true;
-                Transform original = gui.transform.Find("root/Info/Trophies");
-                UITooltip output = original != null ? original.GetComponent<UITooltip>() : null;
-                if (output != null)
+                Transform trophies = gui.transform.Find("root/Info/Trophies");
+                UITooltip trophiesTooltip = trophies != null ? trophies.GetComponent<UITooltip>() : null;
+                if (trophiesTooltip != null)
                 {
                     buttonTooltip = button.gameObject.AddComponent<UITooltip>();
-                    buttonTooltip.m_tooltipPrefab = output.m_tooltipPrefab;
+                    buttonTooltip.m_tooltipPrefab = trophiesTooltip.m_tooltipPrefab;
                 }
             }
             if (buttonTooltip != null)
@@ -373,14 +373,14 @@ namespace ValtaRia
             ItemDrop drop = ForgeData.GetIdolDrop(ForgeSelection.Family, ForgeSelection.SelectedIdolTier);
             bool ok = ForgeSelection.HasRequiredIdol(player);
             // TierNames is only indexed when the idol check passes.
-            string amount = ok
+            string name = ok
                 ? ForgeData.TierNames[ForgeSelection.SelectedIdolTier]
                 : ForgeUiLabels.GetIdol();
             // Battle shows as Battle and any other family as Protection. Without the idol, the
             // type text stays empty.
             string type = ok && ForgeSelection.Family == IdolFamily.Battle ? "Battle" : ok ? "Protection" : "";
             SetRequirement(root, ok && drop != null ? drop.m_itemData.GetIcon() : null,
-                amount, type, ok, ok);
+                name, type, ok, ok);
         }
 
         private static void RenderTrophySlot(InventoryGui gui, Player player)
@@ -394,12 +394,12 @@ namespace ValtaRia
                 return;
             }
             int count = player.GetInventory().CountItems(trophy.m_shared.m_name, -1, true);
-            string amount = ForgeData.LocalizeItemName(trophy);
+            string name = ForgeData.LocalizeItemName(trophy);
             // A suffix is stripped: "Boar Trophy" shows as "Boar".
-            if (amount.EndsWith(" Trophy", StringComparison.CurrentCultureIgnoreCase))
-                amount = amount.Substring(0, amount.Length - " Trophy".Length);
+            if (name.EndsWith(" Trophy", StringComparison.CurrentCultureIgnoreCase))
+                name = name.Substring(0, name.Length - " Trophy".Length);
             // The name turns red when none of the selected trophy is left in the inventory.
-            SetRequirement(root, trophy.GetIcon(), amount, "", count > 0, true);
+            SetRequirement(root, trophy.GetIcon(), name, "", count > 0, true);
         }
 
         private static void SetRequirement(GameObject root, Sprite sprite, string name,
@@ -444,10 +444,10 @@ namespace ValtaRia
 
         private static void RenderRisk(InventoryGui gui, Recipe recipe, ItemDrop.ItemData item)
         {
-            // Prestige is quality above the recipe's max quality. Max 4 and quality 6 gives 2. The
+            // Potential is quality above the recipe's max quality. Max 4 and quality 6 gives 2. The
             // Max(1, ...) keeps a zero max quality from counting every level.
             int baseQuality = Mathf.Max(1, recipe.m_item.m_itemData.m_shared.m_maxQuality);
-            int prestige = Mathf.Max(0, item.m_quality - baseQuality);
+            int potential = Mathf.Max(0, item.m_quality - baseQuality);
 
             if (!ForgeSelection.HasRequiredIdol(Player.m_localPlayer))
             {
@@ -455,18 +455,18 @@ namespace ValtaRia
                 gui.m_itemCraftType.text = ForgeUiLabels.GetNoIdol();
                 return;
             }
-            ForgeOdds odds = ForgeRules.GetOdds(prestige, ForgeSelection.RequiredTier,
+            ForgeOdds odds = ForgeRules.GetOdds(potential, ForgeSelection.RequiredTier,
                 ForgeSelection.SelectedIdolTier, ForgeSelection.SelectedTrophy,
                 ForgeSelection.ItemReferencePrestige);
             gui.m_itemCraftType.gameObject.SetActive(true);
             // Ordinary failure is shown under one label only: "ignore" when it leaves the item
             // untouched, "fail" otherwise.
             float ignoredChance = odds.FailureIsIgnore ? odds.OrdinaryFailure : 0f;
-            float triedAgainChance = odds.FailureIsIgnore ? 0f : odds.OrdinaryFailure;
+            float failChance = odds.FailureIsIgnore ? 0f : odds.OrdinaryFailure;
             string text = FormatChance(odds.Success) + " success";
             // Outcomes below 0.01% are left out. Success is always listed.
             if (ignoredChance > 0.0001f) text += "   " + FormatChance(ignoredChance) + " ignore";
-            if (triedAgainChance > 0.0001f) text += "   " + FormatChance(triedAgainChance) + " fail";
+            if (failChance > 0.0001f) text += "   " + FormatChance(failChance) + " fail";
             if (odds.CompleteLoss > 0.0001f) text += "   " + FormatChance(odds.CompleteLoss) + " reset";
             if (odds.Destruction > 0.0001f) text += "   " + FormatChance(odds.Destruction) + " destruction";
             gui.m_itemCraftType.text = text;
