@@ -376,8 +376,8 @@ namespace ValtaRia
             string name = ok
                 ? ForgeData.TierNames[ForgeSelection.SelectedIdolTier]
                 : ForgeUiLabels.GetIdol();
-            // Battle shows as Battle and any other family as Protection. Without the idol, the
-            // type text stays empty.
+            // The Battle family reads "Battle" and any other family "Protection". Without the
+            // idol, the type text stays empty.
             string type = ok && ForgeSelection.Family == IdolFamily.Battle ? "Battle" : ok ? "Protection" : "";
             SetRequirement(root, ok && drop != null ? drop.m_itemData.GetIcon() : null,
                 name, type, ok, ok);
